@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.Web.Profile;
+using ims.Model;
+using ims.web;
+
+/// <summary>
+/// 自定义的用户配置节点
+/// </summary>
+public class ProfileCommon : System.Web.Profile.ProfileBase
+{
+
+    /// <summary>
+    /// Each property reads and writes the profile property of the same name; that key must match
+    /// the profile configuration or the cast and lookup fail.
+    /// </summary>
+    public virtual InfoListSetting InfoListSetting
+    {
+        get
+        {
+            return ((InfoListSetting)(this.GetPropertyValue("InfoListSetting")));
+        }
+        set
+        {
+            this.SetPropertyValue("InfoListSetting", value);
+        }
+    }
+
+    public virtual getData_setting DataReadingSetting
+    {
+        get
+        {
+            return ((getData_setting)(this.GetPropertyValue("DataReadingSetting")));
+        }
+        set
+        {
+            this.SetPropertyValue("DataReadingSetting", value);
+        }
+    }
+
+    public virtual Cart ShoppingCart
+    {
+        get
+        {
+            return ((Cart)(this.GetPropertyValue("ShoppingCart")));
+        }
+        set
+        {
+            this.SetPropertyValue("ShoppingCart", value);
+        }
+    }
+
+    /// <summary>
+    /// Returns whatever the profile store holds, so callers should allow for null before the user
+    /// has saved any shortcuts.
+    /// </summary>
+    public virtual List<Shortcut> MyShortcuts
+    {
+        get
+        {
+            return ((List<Shortcut>)(this.GetPropertyValue("MyShortcuts")));
+        }
+        set
+        {
+            this.SetPropertyValue("MyShortcuts", value);
+        }
+    }
+
+    public virtual ActionAfterSaved ActionAfterSaved
+    {
+        get
+        {
+            return ((ActionAfterSaved)(this.GetPropertyValue("ActionAfterSaved")));
+        }
+        set
+        {
+            this.SetPropertyValue("ActionAfterSaved", value);
+        }
+    }
+
+    public virtual PopHelper PopHelper
+    {
+        get
+        {
+            return ((PopHelper)(this.GetPropertyValue("PopHelper")));
+        }
+        set
+        {
+            this.SetPropertyValue("PopHelper", value);
+        }
+    }
+
+    /// <summary>
+    /// Favourites are keyed by ObjIndex, so adding an existing key to this dictionary throws;
+    /// overwrite through the indexer instead.
+    /// </summary>
+    public virtual Dictionary<ObjIndex, string> Favorites
+    {
+        get
+        {
+            return ((Dictionary<ObjIndex, string>)(this.GetPropertyValue("Favorites")));
+        }
+        set
+        {
+            this.SetPropertyValue("Favorites", value);
+        }
+    }
+
+    public virtual string Theme
+    {
+        get
+        {
+            return ((string)(this.GetPropertyValue("Theme")));
+        }
+        set
+        {
+            this.SetPropertyValue("Theme", value);
+        }
+    }
+    /// <summary>
+    /// Creates the profile for the given user name rather than the current user, and the cast
+    /// assumes ProfileCommon is the configured profile type.
+    /// </summary>
+    public virtual ProfileCommon GetProfile(string username)
+    {
+        return ((ProfileCommon)(ProfileBase.Create(username)));
+    }
+}
