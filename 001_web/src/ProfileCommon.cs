@@ -1,7 +1,10 @@
 using System.Collections.Generic;
+using System.Configuration;
 using System.Web.Profile;
 using ims.Model;
 using ims.web;
+
+namespace ims.web;
 
 /// <summary>
 /// 自定义的用户配置节点
@@ -13,6 +16,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
     /// Each property reads and writes the profile property of the same name; that key must match
     /// the profile configuration or the cast and lookup fail.
     /// </summary>
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual InfoListSetting InfoListSetting
     {
         get
@@ -25,6 +31,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
         }
     }
 
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual getData_setting DataReadingSetting
     {
         get
@@ -37,6 +46,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
         }
     }
 
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual Cart ShoppingCart
     {
         get
@@ -53,6 +65,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
     /// Returns whatever the profile store holds, so callers should allow for null before the user
     /// has saved any shortcuts.
     /// </summary>
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual List<Shortcut> MyShortcuts
     {
         get
@@ -65,6 +80,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
         }
     }
 
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual ActionAfterSaved ActionAfterSaved
     {
         get
@@ -77,6 +95,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
         }
     }
 
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual PopHelper PopHelper
     {
         get
@@ -105,6 +126,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
         }
     }
 
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.String)]
+    [DefaultSettingValue("")]
     public virtual string Theme
     {
         get
