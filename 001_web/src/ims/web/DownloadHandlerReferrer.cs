@@ -18,7 +18,7 @@ namespace ims.web
         /// </summary>
         public void ProcessRequest(HttpContext context)
         {
-            context.Response.Write("<div style='text-align:center;color:#f00;margin:3em;font-size:10.5pt'>不允许直接下载该文件！请登录系统后点击链接来下载。<br /><br /><a href='" + context.Request.ApplicationPath + "/login.aspx' target='_self'>立即登录</a></div>");
+            context.Response.Write("<div style='text-align:center;color:#f00;margin:3em;font-size:10.5pt'>不允许直接下载该文件！请登录系统后点击链接来下载。<br /><br /><a href='" + context.Request.ApplicationPath.TrimEnd('/') + "/login.aspx' target='_self'>立即登录</a></div>");
         }
 
     }
