@@ -114,6 +114,9 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
     /// Favourites are keyed by ObjIndex, so adding an existing key to this dictionary throws;
     /// overwrite through the indexer instead.
     /// </summary>
+    [SettingsAllowAnonymous(true)]
+    [SettingsSerializeAs(SettingsSerializeAs.Binary)]
+    [DefaultSettingValue("")]
     public virtual Dictionary<ObjIndex, string> Favorites
     {
         get

@@ -1,0 +1,45 @@
+<%@ Page Language="C#" %>
+<%@ Import Namespace="System.Collections.Generic" %>
+<%@ Import Namespace="System.Linq" %>
+<%@ Import Namespace="ims.Model" %>
+<%-- Test page: sets the visitor's profile, signs in and calls comm's profile jobs, then prints the profile. --%>
+<script runat="server">
+    ims.web.ProfileCommon P { get { return (ims.web.ProfileCommon)Context.Profile; } }
+
+    void Page_Load(object sender, EventArgs e)
+    {
+        switch (Request["do"])
+        {
+            case "login":
+                FormsAuthentication.SetAuthCookie(Request["user"], false);
+                break;
+            case "fill": // fav=1.1:title,2.5:title  cut=url  cart=unit:tid.ridxamount,...
+                var fav = new Dictionary<ObjIndex, string>();
+                foreach (string f in (Request["fav"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    fav[new ObjIndex(int.Parse(f.Split('.')[0]), int.Parse(f.Split('.', ':')[1]))] = f.Split(':')[1];
+                P.Favorites = fav;
+                if (Request["cut"] != null)
+                    P.MyShortcuts = new List<Shortcut> { new Shortcut("t", Request["cut"]) };
+                if (Request["cart"] != null)
+                {
+                    var cart = new Cart { PriceUnit = Request["cart"].Split(':')[0] };
+                    foreach (string g in Request["cart"].Split(':')[1].Split(','))
+                        cart.Goods.Add(new OrderItem { Tid = int.Parse(g.Split('.')[0]), Rid = int.Parse(g.Split('.', 'x')[1]), Amount = int.Parse(g.Split('x')[1]) });
+                    P.ShoppingCart = cart;
+                }
+                break;
+            case "shortcut":
+                ims.web.comm.AddShortcut(new Shortcut("t", Request["url"]));
+                break;
+            case "hide":
+                P.PopHelper = new PopHelper { HiddenSubjects = new List<string> { Request["subject"] } };
+                break;
+            case "pophelp":
+                ims.web.comm.ProcessPopHelp(Request["subject"]);
+                Response.Write("allow=" + ims.web.comm.AllowShowPopHelp(Request["subject"]) + ";script=" + ClientScript.IsStartupScriptRegistered(typeof(Page), "ShowPopHelp") + ";");
+                break;
+        }
+        Response.Write("user=" + User.Identity.Name + ";fav=" + string.Join(",", P.Favorites.Select(kv => kv.Key.TempletID + "." + kv.Key.RecordID + ":" + kv.Value))
+            + ";cut=" + string.Join(",", P.MyShortcuts.Select(s => s.Url)) + ";cart=" + P.ShoppingCart.PriceUnit + ":" + string.Join(",", P.ShoppingCart.Goods.Select(g => g.Tid + "." + g.Rid + "x" + g.Amount)));
+    }
+</script>
