@@ -34,6 +34,27 @@
             case "hide":
                 P.PopHelper = new PopHelper { HiddenSubjects = new List<string> { Request["subject"] } };
                 break;
+            case "show": // toShowData with way, arg (a templet or dir ID, or the keyword) and author (a filter on 作者)
+                var way = (GettingDataWay)Enum.Parse(typeof(GettingDataWay), Request["way"]);
+                var setting = new getData_setting { Way = way, Argument = way == GettingDataWay.Search ? (object)Request["arg"] : int.Parse(Request["arg"] ?? "1") };
+                if (way == GettingDataWay.OpenDefFilter)
+                    setting.Argument = new KeyValuePair<int, string>(2, "全部");
+                if (Request["author"] != null)
+                {
+                    setting.Filters = new List<Filter> { new Filter { TempletID = 2 } };
+                    setting.Filters[0].Filters.Add(new FilterCondition { FieldName = "AuthorName", Operator = CondOperator.等于, Value1 = Request["author"] });
+                }
+                ims.web.comm.toShowData(setting);
+                break;
+            case "kept":
+                Response.Write(string.Join(",", ((List<ObjIndex>)Session["ObjIndexes"]).Select(i => i.TempletID + "." + i.RecordID)));
+                return;
+            case "download":
+                ims.web.comm.ForDownload(new Shortcut("t", Request["url"]), Request["name"]);
+                break;
+            case "file":
+                ims.web.comm.ToDownloadFile(Server.MapPath(Request["path"]));
+                break;
             case "pophelp":
                 ims.web.comm.ProcessPopHelp(Request["subject"]);
                 Response.Write("allow=" + ims.web.comm.AllowShowPopHelp(Request["subject"]) + ";script=" + ClientScript.IsStartupScriptRegistered(typeof(Page), "ShowPopHelp") + ";");

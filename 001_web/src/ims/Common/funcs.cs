@@ -36,7 +36,7 @@ namespace ims.Common
         public static string ToHtml(string text)
         {
             string html = HttpUtility.HtmlEncode(text).Replace("\r\n", "\n").Replace("\n", "<br />");
-            return Regex.Replace(html, "(?<= ) ", "&nbsp;");
+            return Regex.Replace(html, " {2,}", delegate(Match m) { return new StringBuilder().Insert(0, "&nbsp;", m.Length).ToString(); });
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Web.Script.Serialization;
+using ims.Common;
 using ims.Model;
 
 namespace ims.DAL
@@ -15,6 +16,10 @@ namespace ims.DAL
         /// 全局环境变量，取自web.config的appSettings，只读取一次
         /// </summary>
         public static readonly EnvironmentVars Vars = LoadVars();
+
+        private static readonly ConnectionStringSettings connection = ConfigurationManager.ConnectionStrings["ims"];
+
+        private static readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
         private static bool schemaCreated;
         private static readonly object schemaLock = new object();
@@ -45,9 +50,8 @@ namespace ims.DAL
         /// </summary>
         public static DbConnection Open()
         {
-            ConnectionStringSettings cs = ConfigurationManager.ConnectionStrings["ims"];
-            DbConnection conn = DbProviderFactories.GetFactory(cs.ProviderName).CreateConnection();
-            conn.ConnectionString = cs.ConnectionString;
+            DbConnection conn = DbProviderFactories.GetFactory(connection.ProviderName).CreateConnection();
+            conn.ConnectionString = connection.ConnectionString;
             conn.Open();
             lock (schemaLock)
             {
@@ -113,8 +117,7 @@ namespace ims.DAL
 
         internal static T FromJson<T>(object value)
         {
-            string json = value as string;
-            return string.IsNullOrEmpty(json) ? default(T) : new JavaScriptSerializer().Deserialize<T>(json);
+            return funcs.IsNullOrEmpty(value) ? default(T) : json.Deserialize<T>((string)value);
         }
     }
 }
