@@ -34,6 +34,8 @@ namespace ims.web
                 // Any stream GDI+ cannot decode is reported as one generic message, hiding the
                 // underlying exception.
                 bitmap = new System.Drawing.Bitmap(postedFile.InputStream);
+                // Mono's GDI+ finds an undecodable stream only when the image is first read.
+                System.Drawing.Size size = bitmap.Size;
             }
             catch
             {
