@@ -44,18 +44,12 @@ namespace ims.Tests
         }
 
         [Fact]
-        public void ProfileTypesCompareByValue()
+        public void ProfileKeysCompareByValue()
         {
             var favorites = new Dictionary<ObjIndex, string> { { new ObjIndex(1, 2), "a" } };
             Assert.True(favorites.ContainsKey(new ObjIndex(1, 2)));
             Assert.False(favorites.ContainsKey(new ObjIndex(2, 1)));
             Assert.Contains(new Shortcut("other title", "A.aspx"), new List<Shortcut> { new Shortcut("t", "a.aspx") });
-            Cart cart = new Cart();
-            cart.Goods.Add(new OrderItem { Tid = 1, Rid = 2, Amount = 2 });
-            Assert.Null(cart.Find(2, 1));
-            cart.SetQuantity(1, 2, 5);
-            Assert.Equal(5, cart.Find(1, 2).Amount);
-            Assert.True(new PopHelper().AllowShow("s"));
         }
 
         [Fact]

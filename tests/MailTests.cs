@@ -74,8 +74,7 @@ namespace ims.Tests
 
     public class MailTests
     {
-        // App.config: the site's account on port 2601, DeveloperSmtp on 2602
-        const int SitePort = 2601, DeveloperPort = 2602;
+        const int SitePort = 2601, DeveloperPort = 2602; // App.config's SmtpInfo and DeveloperSmtp
 
         static string Encoded(string text) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
 

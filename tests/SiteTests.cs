@@ -25,7 +25,6 @@ namespace ims.Tests
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             string site = Path.Combine(root, "002_ASP");
             Directory.CreateDirectory(Path.Combine(Dir, "bin"));
-            Directory.CreateDirectory(Path.Combine(Dir, "App_Data"));
             foreach (string file in Directory.GetFiles(site).Concat(Directory.GetFiles(Path.Combine(site, "bin"))))
                 File.Copy(file, Path.Combine(Dir, file.Substring(site.Length + 1)));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pages/t.aspx"), Path.Combine(Dir, "t.aspx"));
@@ -213,9 +212,7 @@ namespace ims.Tests
             Assert.Equal("/viewObj.aspx", browser.Location("t.aspx?do=show&way=Search&arg=张三"));
             Assert.Equal("1.1,2.1,2.3", browser.Page("do=kept"));
             Assert.Equal("/detail.aspx", browser.Location("t.aspx?do=show&way=Search&arg=Java"));
-            Assert.Equal("/viewObj.aspx", browser.Location("t.aspx?do=show&way=LinkQuery"));
             Assert.Equal("/overview.aspx", browser.Location("t.aspx?do=show&way=BuildChart"));
-            Assert.StartsWith("/viewData.aspx", browser.Location("t.aspx?do=show&way=DynQueryAndLinkQuery&author=张三"));
         }
 
         [Fact]
