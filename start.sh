@@ -11,6 +11,7 @@ FCGI_PORT=$((PORT + 1000))
 [ -n "${SKIP_BUILD:-}" ] || dotnet build ims.web.csproj -nologo -v q
 SITE_DIR=$(cd "${SITE_DIR:-002_ASP}" && pwd)
 RUN=$(mktemp -d)
+chmod 755 "$RUN" # nginx workers write request bodies below it
 cat > "$RUN/nginx.conf" <<EOF
 daemon off;
 pid $RUN/nginx.pid;
