@@ -62,8 +62,8 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
     }
 
     /// <summary>
-    /// Returns whatever the profile store holds, so callers should allow for null before the user
-    /// has saved any shortcuts.
+    /// Returns whatever the profile store holds; before the user has saved any shortcuts that is
+    /// the empty list of DefaultSettingValue.
     /// </summary>
     [SettingsAllowAnonymous(true)]
     [SettingsSerializeAs(SettingsSerializeAs.Binary)]

@@ -45,7 +45,7 @@ namespace ims.BLL
         }
 
         /// <summary>
-        /// 加入记录的索引；有关键词时只加入文本字段含有关键词的记录
+        /// 加入记录的索引；有关键词时只加入文本字段（值为字符串）含有关键词的记录
         /// </summary>
         private static void addIndexes(List<ObjIndex> indexes, List<Model.ObjItem> items, string keyword)
         {
@@ -53,7 +53,7 @@ namespace ims.BLL
             {
                 bool match = keyword == null;
                 foreach (KeyValuePair<Model.Field, object> kv in item.Data)
-                    if (!match && kv.Value is string && DAL.Field.getDbtype(kv.Key) == DbType.String)
+                    if (!match && kv.Value is string)
                         match = ((string)kv.Value).Contains(keyword);
                 if (match)
                     indexes.Add(new ObjIndex(item.TempletId, item.ID));

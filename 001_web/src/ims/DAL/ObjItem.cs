@@ -72,6 +72,7 @@ namespace ims.DAL
             sql.Append("ID");
 
             List<Model.Field> fields = Field.getFields(tpl.ID);
+            List<DbType> types = fields.ConvertAll(Field.getDbtype);
             List<Model.ObjItem> items = new List<Model.ObjItem>();
             foreach (DataRow row in Comm.Query(sql.ToString(), args.ToArray()).Rows)
             {
@@ -83,8 +84,8 @@ namespace ims.DAL
                 item.LastModified = (DateTime)fromDbValue(row["Modified"], DbType.DateTime);
                 item.SecLevel = Convert.ToByte(row["SecLevel"]);
                 item.Data = new Dictionary<Model.Field, object>();
-                foreach (Model.Field f in fields)
-                    item.Data[f] = fromDbValue(row[f.FieldName], Field.getDbtype(f));
+                for (int i = 0; i < fields.Count; i++)
+                    item.Data[fields[i]] = fromDbValue(row[fields[i].FieldName], types[i]);
                 items.Add(item);
             }
             return items;
