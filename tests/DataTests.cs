@@ -69,8 +69,8 @@ namespace ims.Tests
             Assert.Equal("<p>C#入门<br />&nbsp;&nbsp;第二版|测试单位|1|admin|2024-05-06 07:08:09|<span>壹仟贰佰叁拾肆元伍角整</span>|[NoSuchField]</p>"
                 + "<table><tr><td>1</td><td>北京</td></tr><tr><td>2</td><td>天津</td></tr></table>", html);
 
-            Assert.Equal("<table><tr><td></td><td></td></tr></table>",
-                comm.getDetailHtml("<table><tr><td>$D1.OrderNumber</td><td>$D1.[AuthorHome].R</td></tr></table>", Book(2)));
+            Assert.Equal("<span></span><table><tr><td></td><td></td></tr></table>",
+                comm.getDetailHtml("[_PhotoSet]<table><tr><td>$D1.OrderNumber</td><td>$D1.[AuthorHome].R</td></tr></table>", Book(2)));
         }
 
         [Fact]

@@ -36,12 +36,12 @@ namespace ims.Tests
                 (7, 1, '备注', 'SecretNote', '文本', NULL, NULL, NULL),
                 (8, 1, '籍贯', 'AuthorCity', '查询', '10', NULL, NULL),
                 (9, 2, '姓名', 'AuthorName', '文本', NULL, NULL, NULL),
-                (10, 2, '居住地', 'AuthorHome', '文本', NULL, NULL, NULL);
+                (10, 2, '居住地', 'AuthorHome', '文本', NULL, NULL, NULL), (11, 1, '照片', 'PhotoSet', '图片', NULL, NULL, NULL);
               CREATE TABLE t_book (ID INTEGER PRIMARY KEY, Builder TEXT, LastMender TEXT, Modified TEXT, SecLevel INTEGER,
-                BookTitle TEXT, BookPrice REAL, PublishedAt TEXT, AuthorName TEXT, InStockFlag INTEGER, ContactMail TEXT, SecretNote TEXT, AuthorCity TEXT);
+                BookTitle TEXT, BookPrice REAL, PublishedAt TEXT, AuthorName TEXT, InStockFlag INTEGER, ContactMail TEXT, SecretNote TEXT, AuthorCity TEXT, PhotoSet TEXT);
               INSERT INTO t_book VALUES (1, 'admin', 'editor', '2024-05-06 07:08:09', 2, 'C#入门
-  第二版', 1234.5, '2020-01-02 00:00:00', '张三', 1, 'a@b.cn', '秘密', '北京'),
-                (2, 'editor', 'editor', '2024-05-07 00:00:00', 1, 'Java', 99, NULL, '王五', 0, NULL, NULL, NULL);
+  第二版', 1234.5, '2020-01-02 00:00:00', '张三', 1, 'a@b.cn', '秘密', '北京', 'p#p.jpg'),
+                (2, 'editor', 'editor', '2024-05-07 00:00:00', 1, 'Java', 99, NULL, '王五', 0, NULL, NULL, NULL, NULL);
               CREATE TABLE t_author (ID INTEGER PRIMARY KEY, Builder TEXT, LastMender TEXT, Modified TEXT, SecLevel INTEGER, AuthorName TEXT, AuthorHome TEXT);
               INSERT INTO t_author VALUES (1, 'admin', 'admin', '2024-01-01 00:00:00', 1, '张三', '北京'),
                 (2, 'admin', 'admin', '2024-01-01 00:00:00', 1, '李四', '上海'), (3, 'admin', 'admin', '2024-01-01 00:00:00', 1, '张三', '天津');

@@ -129,7 +129,7 @@ namespace ims.DAL
         private static object fromDbValue(object value, DbType type)
         {
             if (value is DBNull)
-                return value;
+                return null;
             switch (type)
             {
                 case DbType.Double:
