@@ -142,11 +142,17 @@ namespace ims.Tests
         [Fact]
         public void UploadedFilesAreNotServedDirectly()
         {
-            File.WriteAllText(Path.Combine(site.Dir, "UploadFiles/a.doc"), "SECRET");
-            string body = SiteFixture.Get(new Browser(), "UploadFiles/a.doc").Content.ReadAsStringAsync().Result;
-            Assert.Contains("不允许直接下载该文件！", body);
-            Assert.Contains("<a href='/login.aspx'", body);
-            Assert.DoesNotContain("SECRET", body);
+            Directory.CreateDirectory(Path.Combine(site.Dir, "UserFiles/a"));
+            foreach (string file in new[] { "UploadFiles/a.doc", "UserFiles/a/b.txt", "UploadPicts/p.jpg" })
+                File.WriteAllText(Path.Combine(site.Dir, file), "SECRET");
+            foreach (string file in new[] { "UploadFiles/a.doc", "UserFiles/a/b.txt" })
+            {
+                string body = SiteFixture.Get(new Browser(), file).Content.ReadAsStringAsync().Result;
+                Assert.Contains("不允许直接下载该文件！", body);
+                Assert.Contains("<a href='/login.aspx'", body);
+                Assert.DoesNotContain("SECRET", body);
+            }
+            Assert.Equal("SECRET", SiteFixture.Get(new Browser(), "UploadPicts/p.jpg").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
