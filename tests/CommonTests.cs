@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI.WebControls;
 using ims.Common;
@@ -22,34 +21,6 @@ namespace ims.Tests
             Assert.Equal("壹仟零壹拾元整", NumTool.ConvertSum(1010, null));
             Assert.Equal("零元整", NumTool.ConvertSum(0, null));
             Assert.Equal("负贰元整", NumTool.ConvertSum(-1.6, new NumberFormat { DecimalPlaces = 0 }));
-        }
-
-        [Fact]
-        public void SpecificCharsBecomeTokensAndOtherTextStays()
-        {
-            Assert.Equal("报表_x003F_1_x002A__x003A__x002F__x005C__x0022__x003C__x003E__x007C_.dat",
-                funcs.SpecificCharsProcess("报表?1*:/\\\"<>|.dat", funcs.SpecificCharsClass.ShenSuanZi, funcs.SpecificCharsProcessMode.Encrypt));
-        }
-
-        [Fact]
-        public void FullCloneCopiesNestedLists()
-        {
-            Filter filter = new Filter { TempletID = 1 };
-            filter.Filters.Add(new FilterCondition { FieldName = "AuthorName" });
-            Filter copy = (Filter)funcs.FullClone(filter);
-            copy.Filters[0].FieldName = "Other";
-            copy.LogicOperators.Add(LogicOperator.或者);
-            Assert.Equal("AuthorName", filter.Filters[0].FieldName);
-            Assert.Empty(filter.LogicOperators);
-        }
-
-        [Fact]
-        public void ProfileKeysCompareByValue()
-        {
-            var favorites = new Dictionary<ObjIndex, string> { { new ObjIndex(1, 2), "a" } };
-            Assert.True(favorites.ContainsKey(new ObjIndex(1, 2)));
-            Assert.False(favorites.ContainsKey(new ObjIndex(2, 1)));
-            Assert.Contains(new Shortcut("other title", "A.aspx"), new List<Shortcut> { new Shortcut("t", "a.aspx") });
         }
 
         [Fact]

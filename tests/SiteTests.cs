@@ -160,14 +160,18 @@ namespace ims.Tests
         {
             Browser member = new Browser();
             member.Page("do=login&user=merge1");
-            member.Page("do=fill&fav=1.1:m1&cart=CNY:1.2x3");
+            member.Page("do=fill&fav=1.1:m1&cut=y.aspx&cart=CNY:1.2x3");
 
             Browser visitor = new Browser();
-            visitor.Page("do=fill&fav=1.1:a1,2.5:a2&cut=x.aspx&cart=CNY:1.2x2");
+            visitor.Page("do=fill&fav=1.1:a1,2.5:a2&cut=y.aspx,x.aspx&cart=CNY:1.2x2,1.3x1");
             string anonymousId = visitor.AnonymousId();
             visitor.Page("do=login&user=merge1");
-            Assert.Equal("user=merge1;fav=1.1:m1,2.5:a2;cut=x.aspx;cart=CNY:1.2x5", visitor.Page(""));
-            Assert.Equal("user=merge1;fav=1.1:m1,2.5:a2;cut=x.aspx;cart=CNY:1.2x5", member.Page(""));
+            const string merged = "user=merge1;fav=1.1:m1,2.5:a2;cut=y.aspx,x.aspx;cart=CNY:1.2x5,1.3x1";
+            Assert.Equal(merged, visitor.Page(""));
+            // later requests, the next anonymous ID's empty migration included, read the merge from the store
+            Assert.Equal(merged, visitor.Page(""));
+            Assert.Equal(merged, visitor.Page(""));
+            Assert.Equal(merged, member.Page(""));
             Assert.Equal(0, DAL.Comm.Query("SELECT * FROM Profiles WHERE UserName = @p0", anonymousId).Rows.Count);
 
             Browser other = new Browser();
@@ -178,7 +182,7 @@ namespace ims.Tests
             Browser stranger = new Browser();
             stranger.Page("do=fill&cart=USD:1.2x2");
             stranger.Page("do=login&user=merge1");
-            Assert.Equal("user=merge1;fav=1.1:m1,2.5:a2;cut=x.aspx;cart=CNY:1.2x5", stranger.Page(""));
+            Assert.Equal(merged, stranger.Page(""));
             Assert.Contains("系统中存在价格单位不一致的商品", Text("ErrorLog.txt"));
 
             Browser empty = new Browser();

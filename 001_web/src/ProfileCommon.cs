@@ -143,6 +143,18 @@ public class ProfileCommon : System.Web.Profile.ProfileBase
             this.SetPropertyValue("Theme", value);
         }
     }
+
+    /// <summary>
+    /// Mono's ProfileBase writes only after a property setter was called; the setter call here makes it hand
+    /// every property that was read to the store, as .NET does, so a value changed in place (Favorites.Add,
+    /// ShoppingCart.SetQuantity) is kept.
+    /// </summary>
+    public override void Save()
+    {
+        Theme = Theme;
+        base.Save();
+    }
+
     /// <summary>
     /// Creates the profile for the given user name rather than the current user, and the cast
     /// assumes ProfileCommon is the configured profile type.

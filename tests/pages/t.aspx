@@ -13,13 +13,13 @@
             case "login":
                 FormsAuthentication.SetAuthCookie(Request["user"], false);
                 break;
-            case "fill": // fav=1.1:title,2.5:title  cut=url  cart=unit:tid.ridxamount,...
+            case "fill": // fav=1.1:title,2.5:title  cut=url,url  cart=unit:tid.ridxamount,...
                 var fav = new Dictionary<ObjIndex, string>();
                 foreach (string f in (Request["fav"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     fav[new ObjIndex(int.Parse(f.Split('.')[0]), int.Parse(f.Split('.', ':')[1]))] = f.Split(':')[1];
                 P.Favorites = fav;
                 if (Request["cut"] != null)
-                    P.MyShortcuts = new List<Shortcut> { new Shortcut("t", Request["cut"]) };
+                    P.MyShortcuts = Request["cut"].Split(',').Select(url => new Shortcut("t", url)).ToList();
                 if (Request["cart"] != null)
                 {
                     var cart = new Cart { PriceUnit = Request["cart"].Split(':')[0] };
