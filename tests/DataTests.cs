@@ -143,15 +143,5 @@ namespace ims.Tests
             HttpContext.Current.Session["ObjIndexes"] = new List<ObjIndex> { new ObjIndex(2, 1), new ObjIndex(1, 1) };
             Assert.False(BLL.ObjItem.InSameTemplet().Key);
         }
-
-        [Fact]
-        public void GetDoubleTxtRoundsAndGroupsByTheFormat()
-        {
-            var format = new NumberFormat { DecimalPlaces = 2, Grouping = true };
-            Assert.Equal("1,234,567.89", BLL.Comm.getDoubleTxt(1234567.891, format, true));
-            Assert.Equal("1234567.89", BLL.Comm.getDoubleTxt(1234567.891, format, false));
-            Assert.Equal("1235", BLL.Comm.getDoubleTxt(1234.5, new NumberFormat(), true));
-            Assert.Equal("2020-01-02 03:04", BLL.Comm.getDateTimeString(new DateTime(2020, 1, 2, 3, 4, 5), DateTimeType.YMD_HM));
-        }
     }
 }

@@ -85,6 +85,23 @@ namespace ims.Tests
             return System.Text.Encoding.Unicode.GetString(Convert.FromBase64String(cookie.Value));
         }
 
+        /// <summary>
+        /// Posts the form; returns where the page redirects to, else the page.
+        /// </summary>
+        public string Post(string page, string form)
+        {
+            HttpResponseMessage response = Client.PostAsync(SiteFixture.Url + page, new StringContent(form, null, "application/x-www-form-urlencoded")).Result;
+            return response.Headers.Location?.OriginalString ?? response.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>
+        /// Becomes the member through reg.aspx, or signs in as that member through login.aspx.
+        /// </summary>
+        public void SignIn(string user, bool register = false)
+        {
+            Post(register ? "reg.aspx" : "login.aspx", "user=" + user + "&password=secret&realname=R&email=" + user + "@x.cn");
+        }
+
         public string Location(string path)
         {
             return WebUtility.UrlDecode(SiteFixture.Get(this, path).Headers.Location.OriginalString);
@@ -119,8 +136,7 @@ namespace ims.Tests
             Assert.Contains("does not exist.<br /><a href='ErrorLog.txt' target='_blank'>点击查看错误日志</a>", prompt);
             Assert.Contains("页面: /nosuch.aspx", Text("ErrorLog.txt"));
 
-            HttpResponseMessage failed = browser.Client.PostAsync(SiteFixture.Url + "prompt.aspx?msg=x", new StringContent("__VIEWSTATE=bad", null, "application/x-www-form-urlencoded")).Result;
-            Assert.Equal("/error.htm", failed.Headers.Location.OriginalString);
+            Assert.Equal("/error.htm", browser.Post("prompt.aspx?msg=x", "__VIEWSTATE=bad"));
             Assert.Equal(HttpStatusCode.OK, SiteFixture.Get(browser, "error.htm").StatusCode);
         }
 
@@ -156,16 +172,33 @@ namespace ims.Tests
         }
 
         [Fact]
+        public void VisitorsRegisterAndSignInWithTheirPasswordOnly()
+        {
+            Browser visitor = new Browser();
+            Assert.Contains("请填写真实姓名！", visitor.Post("reg.aspx", "user=reader&password=secret&email=r@x.cn"));
+            Assert.Equal("/login.aspx", visitor.Post("reg.aspx", "user=reader&password=secret&email=r@x.cn&realname=Reader"));
+            Assert.Contains("当前用户：reader", visitor.Post("login.aspx", ""));
+            Assert.Contains("注册失败：DuplicateUserName", new Browser().Post("reg.aspx", "user=reader&password=x&email=s@x.cn&realname=R"));
+            Assert.Equal("Reader", DAL.Comm.Query("SELECT Comment FROM Users WHERE Username = 'reader'").Rows[0][0]);
+
+            Browser member = new Browser();
+            Assert.Contains("用户名或密码错误！", member.Post("login.aspx", "user=reader&password=wrong"));
+            Assert.StartsWith("user=;", member.Page(""));
+            Assert.Equal("/t.aspx", member.Post("login.aspx?ReturnUrl=%2ft.aspx", "user=reader&password=secret"));
+            Assert.StartsWith("user=reader;", member.Page(""));
+        }
+
+        [Fact]
         public void SignInMergesTheVisitorsProfile()
         {
             Browser member = new Browser();
-            member.Page("do=login&user=merge1");
+            member.SignIn("merge1", true);
             member.Page("do=fill&fav=1.1:m1&cut=y.aspx&cart=CNY:1.2x3");
 
             Browser visitor = new Browser();
             visitor.Page("do=fill&fav=1.1:a1,2.5:a2&cut=y.aspx,x.aspx&cart=CNY:1.2x2,1.3x1");
             string anonymousId = visitor.AnonymousId();
-            visitor.Page("do=login&user=merge1");
+            visitor.SignIn("merge1");
             const string merged = "user=merge1;fav=1.1:m1,2.5:a2;cut=y.aspx,x.aspx;cart=CNY:1.2x5,1.3x1";
             Assert.Equal(merged, visitor.Page(""));
             // later requests, the next anonymous ID's empty migration included, read the merge from the store
@@ -176,18 +209,18 @@ namespace ims.Tests
 
             Browser other = new Browser();
             other.Page("do=fill&fav=3.3:o&cart=USD:1.2x2");
-            other.Page("do=login&user=merge2");
+            other.SignIn("merge2", true);
             Assert.Equal("user=merge2;fav=3.3:o;cut=;cart=USD:1.2x2", other.Page(""));
 
             Browser stranger = new Browser();
             stranger.Page("do=fill&cart=USD:1.2x2");
-            stranger.Page("do=login&user=merge1");
+            stranger.SignIn("merge1");
             Assert.Equal(merged, stranger.Page(""));
             Assert.Contains("系统中存在价格单位不一致的商品", Text("ErrorLog.txt"));
 
             Browser empty = new Browser();
             empty.Page("");
-            empty.Page("do=login&user=merge3");
+            empty.SignIn("merge3", true);
             Assert.Equal("user=merge3;fav=;cut=;cart=:", empty.Page(""));
         }
 
@@ -195,7 +228,7 @@ namespace ims.Tests
         public void ShortcutsAndPopHelpGoThroughTheProfile()
         {
             Browser user = new Browser();
-            user.Page("do=login&user=helped");
+            user.SignIn("helped", true);
             user.Page("do=shortcut&url=a.aspx");
             Assert.Equal("user=helped;fav=;cut=a.aspx;cart=:", user.Page("do=shortcut&url=a.aspx"));
             Assert.Equal("user=helped;fav=;cut=a.aspx;cart=:", user.Page(""));
@@ -203,7 +236,7 @@ namespace ims.Tests
             Assert.StartsWith("allow=False;script=False;", user.Page("do=pophelp&subject=s2"));
             Web.Sql("INSERT INTO UserPowers (UserName, AllowPopHelper) VALUES ('helped', 1)");
             Browser again = new Browser();
-            again.Page("do=login&user=helped");
+            again.SignIn("helped");
             again.Page("do=hide&subject=s1");
             Assert.StartsWith("allow=False;script=False;", again.Page("do=pophelp&subject=s1"));
             Assert.StartsWith("allow=True;script=True;", again.Page("do=pophelp&subject=s2"));

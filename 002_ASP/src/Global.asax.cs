@@ -43,6 +43,8 @@ namespace ASP
                     Directory.CreateDirectory(path);
                 }
             }
+            // 打开站点数据库以建表：登录、注册的成员资格也存放在其中
+            ims.DAL.Comm.Open().Dispose();
         }
 
         void Application_End(object sender, EventArgs e)

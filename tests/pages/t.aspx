@@ -2,7 +2,7 @@
 <%@ Import Namespace="System.Collections.Generic" %>
 <%@ Import Namespace="System.Linq" %>
 <%@ Import Namespace="ims.Model" %>
-<%-- Test page: sets the visitor's profile, signs in and calls comm's profile jobs, then prints the profile. --%>
+<%-- Test page: sets the visitor's profile and calls comm's profile jobs, then prints the profile. --%>
 <script runat="server">
     ims.web.ProfileCommon P { get { return (ims.web.ProfileCommon)Context.Profile; } }
 
@@ -10,9 +10,6 @@
     {
         switch (Request["do"])
         {
-            case "login":
-                FormsAuthentication.SetAuthCookie(Request["user"], false);
-                break;
             case "fill": // fav=1.1:title,2.5:title  cut=url,url  cart=unit:tid.ridxamount,...
                 var fav = new Dictionary<ObjIndex, string>();
                 foreach (string f in (Request["fav"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
