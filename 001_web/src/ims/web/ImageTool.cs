@@ -94,7 +94,9 @@ namespace ims.web
                     double rate = HRate > WRate ? WRate : HRate;
                     int hh = Convert.ToInt32(bitmap.Height * rate);
                     int WW = Convert.ToInt32(bitmap.Width * rate);
-                    bitmap = new System.Drawing.Bitmap(bitmap, WW, hh);
+                    System.Drawing.Bitmap original = bitmap;
+                    bitmap = new System.Drawing.Bitmap(original, WW, hh);
+                    original.Dispose();
                     needResave = true;
                 }
             }
@@ -107,7 +109,9 @@ namespace ims.web
                 {
                     // GIF图像特殊处理
                     OctreeQuantizer quantizer = new OctreeQuantizer(255, 8);
-                    bitmap = (System.Drawing.Bitmap)quantizer.Quantize(bitmap);
+                    System.Drawing.Bitmap unquantized = bitmap;
+                    bitmap = (System.Drawing.Bitmap)quantizer.Quantize(unquantized);
+                    unquantized.Dispose();
                 }
                 bitmap.Save(destFileName, imgFormat);
             }

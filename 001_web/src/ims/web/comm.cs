@@ -28,14 +28,14 @@ namespace ims.web
         /// </summary>
         public static EnvironmentVars Vars = DAL.Comm.Vars;
         /// <summary>
-        /// 仅当真实姓名是注册必填项时为真
+        /// 真实姓名是启用的注册项时为真（是否必填见UserFieldRequired）
         /// </summary>
         public static bool EnRealName = UserFieldEnabled(UserFields.RealName);
 
         static comm()
         {
             //由于Application_OnStart()中无法出现Http内建对象，现在这里记录应用程序的URL
-            HttpContext.Current.Application["AppUrl"] = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Query);
+            HttpContext.Current.Application["AppUrl"] = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + HttpContext.Current.Request.ApplicationPath;
         }
 
         /// <summary>
