@@ -63,6 +63,7 @@ namespace ASP
                 HttpWebRequest myWebRequest = (HttpWebRequest)WebRequest.Create(reboot_url);
                 HttpWebResponse myWebResponse = (HttpWebResponse)myWebRequest.GetResponse();
                 myWebResponse.GetResponseStream();
+                myWebResponse.Close();
             }
         }
 
@@ -125,7 +126,7 @@ namespace ASP
 
             // A failure while showing prompt.aspx goes to the static error.htm instead. Sending it
             // back to prompt.aspx could loop the redirect.
-            if (Path.GetFileName(Request.RawUrl).StartsWith("prompt.aspx", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(Request.FilePath).StartsWith("prompt.aspx", StringComparison.OrdinalIgnoreCase))
             {
                 Response.Redirect("~/error.htm");
             }
