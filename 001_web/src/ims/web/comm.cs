@@ -304,10 +304,9 @@ namespace ims.web
                         break;
                     case DataType.多选列表:
                         {
-                            InnerLink? innerLinkTmp = f.InnerLink;
-                            if (innerLinkTmp != null)
+                            if (f.InnerLink != null)
                             {
-                                InnerLink innerLink = innerLinkTmp.Value;
+                                InnerLink innerLink = f.InnerLink.Value;
                                 string[] values = ((string)val).Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                                 if (innerLink.UseOneDynCondition && string.IsNullOrEmpty(innerLink.DynConditions[0].TargetField))
                                 {
@@ -641,7 +640,7 @@ namespace ims.web
                 {
                     if (HttpContext.Current.Response.IsClientConnected)
                     {
-                        int length = fs.Read(bw, 0, 10000);
+                        int length = fs.Read(bw, 0, bw.Length);
                         HttpContext.Current.Response.OutputStream.Write(bw, 0, length);
                         HttpContext.Current.Response.Flush();
                         size -= length;
@@ -689,7 +688,7 @@ namespace ims.web
                         HttpContext.Current.Response.Redirect("dir.aspx?id=" + (int)setting.Argument);
                     else
                     {
-                        Filter fr = (Filter)setting.Filters[0];
+                        Filter fr = setting.Filters[0];
                         ToViewPage(fr.TempletID);
                     }
                     break;
@@ -1016,17 +1015,17 @@ namespace ims.web
 
         public static string getDetailHtml(string html, ObjItem objItem)
         {
-            PreExecute preExecute = new PreExecute();
-            preExecute.objItem = objItem;
+            DetailContext context = new DetailContext();
+            context.objItem = objItem;
             //有哪子数据查询
-            Templet templet = DAL.Templet.getTempletById(preExecute.objItem.TempletId);
+            Templet templet = DAL.Templet.getTempletById(context.objItem.TempletId);
             if (templet.ViewSetting.Querys != null && templet.ViewSetting.Querys.Count > 0)
             {
-                PreExecute2 preExecute2 = new PreExecute2();
+                QueryRef queryRef = new QueryRef();
                 foreach (RelatedQuery rq in templet.ViewSetting.Querys)
                 {
-                    preExecute2.refName = rq.RefName;
-                    int index = html.IndexOf(preExecute2.refName + ".");
+                    queryRef.refName = rq.RefName;
+                    int index = html.IndexOf(queryRef.refName + ".");
                     if (index != -1)
                     {
                         int trStart = html.Substring(0, index).LastIndexOf("<tr");
@@ -1038,51 +1037,36 @@ namespace ims.web
                             oneTR = Regex.Matches(trHtml, "/tr>").Count == 1;
                             if (oneTR)
                             {
-                                MatchEvaluator firstFieldEvaluator = null;
-                                PreExecute3 preExecute3 = new PreExecute3();
-                                preExecute3.queryRef = preExecute2;
-                                preExecute3.context = preExecute;
-                                preExecute.muliRow = new StringBuilder();
-                                preExecute3.subObjs = getQueryObjItems(rq, preExecute.objItem);
-                                if (preExecute3.subObjs == null)
+                                QueryRows rows = new QueryRows();
+                                rows.queryRef = queryRef;
+                                rows.context = context;
+                                context.muliRow = new StringBuilder();
+                                rows.subObjs = getQueryObjItems(rq, context.objItem);
+                                if (rows.subObjs == null)
                                     continue;
-                                if (preExecute3.subObjs.Count == 0)
+                                if (rows.subObjs.Count == 0)
                                 {
-                                    html = Regex.Replace(html, preExecute2.refName.Replace("$", @"\$") + @"\.((\[\w{7,21}\])|OrderNumber)(\.R)?", "", RegexOptions.IgnoreCase);
+                                    html = Regex.Replace(html, queryRef.refName.Replace("$", @"\$") + @"\.((\[\w{7,21}\])|OrderNumber)(\.R)?", "", RegexOptions.IgnoreCase);
                                     continue;
                                 }
-                                if (Regex.IsMatch(trHtml, preExecute2.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\].R", RegexOptions.IgnoreCase))
+                                if (Regex.IsMatch(trHtml, queryRef.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\].R", RegexOptions.IgnoreCase))
                                 {
-                                    MatchEvaluator rowFieldEvaluator = null;
-                                    MatchEvaluator orderNumberEvaluator = null;
-                                    PreExecute4 preExecute4 = new PreExecute4();
-                                    preExecute4.rows = preExecute3;
-                                    preExecute4.queryRef = preExecute2;
-                                    preExecute4.context = preExecute;
-                                    preExecute4.index = 0;
-                                    for (; preExecute4.index < preExecute3.subObjs.Count; preExecute4.index++)
+                                    QueryRow row = new QueryRow();
+                                    row.rows = rows;
+                                    row.queryRef = queryRef;
+                                    row.context = context;
+                                    row.index = 0;
+                                    for (; row.index < rows.subObjs.Count; row.index++)
                                     {
-                                        string temp_trHtml1 = trHtml;
-                                        string temp_trHtml2 = @"(?<varname>\$[dD][0-9])\.\[(?<fieldName>\w{7,21})\](\.R)?";
-                                        if (rowFieldEvaluator == null)
-                                            rowFieldEvaluator = new MatchEvaluator(preExecute4.GetRowValue);
-                                        string returnStr = Regex.Replace(temp_trHtml1, temp_trHtml2, rowFieldEvaluator, RegexOptions.IgnoreCase);
-                                        string temp_returnStr = returnStr;
-                                        string temp_returnStr2 = preExecute2.refName.Replace("$", @"\$") + @"\.OrderNumber";
-                                        if (orderNumberEvaluator == null)
-                                            orderNumberEvaluator = new MatchEvaluator(preExecute4.GetOrderNumber);
-                                        returnStr = Regex.Replace(temp_returnStr, temp_returnStr2, orderNumberEvaluator, RegexOptions.IgnoreCase);
-                                        preExecute.muliRow.Append(returnStr);
+                                        string returnStr = Regex.Replace(trHtml, @"(?<varname>\$[dD][0-9])\.\[(?<fieldName>\w{7,21})\](\.R)?", new MatchEvaluator(row.GetRowValue), RegexOptions.IgnoreCase);
+                                        returnStr = Regex.Replace(returnStr, queryRef.refName.Replace("$", @"\$") + @"\.OrderNumber", new MatchEvaluator(row.GetOrderNumber), RegexOptions.IgnoreCase);
+                                        context.muliRow.Append(returnStr);
                                     }
-                                    html = html.Substring(0, trStart) + preExecute.muliRow.ToString() + html.Substring(trEnd + 4);
+                                    html = html.Substring(0, trStart) + context.muliRow.ToString() + html.Substring(trEnd + 4);
                                 }
                                 else
                                 {
-                                    string temp_html = html;
-                                    string temp_html2 = preExecute2.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\]";
-                                    if (firstFieldEvaluator == null)
-                                        firstFieldEvaluator = new MatchEvaluator(preExecute3.GetFirstValue);
-                                    html = Regex.Replace(temp_html, temp_html2, firstFieldEvaluator);
+                                    html = Regex.Replace(html, queryRef.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\]", new MatchEvaluator(rows.GetFirstValue));
                                 }
 
                             }
@@ -1090,29 +1074,29 @@ namespace ims.web
                         if (!oneTR)
                         {
                             //以上未截获则使用如下
-                            PreExecute5 preExecute5 = new PreExecute5();
-                            preExecute5.queryRef = preExecute2;
-                            preExecute5.context = preExecute;
-                            preExecute5.subObjs = getQueryObjItems(rq, preExecute.objItem);
-                            if (preExecute5.subObjs != null)
+                            QueryValues values = new QueryValues();
+                            values.queryRef = queryRef;
+                            values.context = context;
+                            values.subObjs = getQueryObjItems(rq, context.objItem);
+                            if (values.subObjs != null)
                             {
-                                if (preExecute5.subObjs.Count == 0)
+                                if (values.subObjs.Count == 0)
                                 {
-                                    html = Regex.Replace(html, preExecute2.refName.Replace("$", @"\$") + @"\.((\[\w{7,21}\])|OrderNumber)(\.R)?", "", RegexOptions.IgnoreCase);
+                                    html = Regex.Replace(html, queryRef.refName.Replace("$", @"\$") + @"\.((\[\w{7,21}\])|OrderNumber)(\.R)?", "", RegexOptions.IgnoreCase);
                                 }
                                 else
                                 {
-                                    html = Regex.Replace(html, preExecute2.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\](\.R)?", new MatchEvaluator(preExecute5.GetValues), RegexOptions.IgnoreCase);
+                                    html = Regex.Replace(html, queryRef.refName.Replace("$", @"\$") + @"\.\[(?<fieldName>\w{7,21})\](\.R)?", new MatchEvaluator(values.GetValues), RegexOptions.IgnoreCase);
                                 }
                             }
                         }
                     }
                 }
             }
-            html = Regex.Replace(html, @"\[(?<fieldName>\w{7,21})\]", new MatchEvaluator(preExecute.GetFieldValue));
+            html = Regex.Replace(html, @"\[(?<fieldName>\w{7,21})\]", new MatchEvaluator(context.GetFieldValue));
 
             //处理系统常量变量
-            html = Regex.Replace(html, @"\$[a-zA-Z]{2,16}\$", new MatchEvaluator(preExecute.GetVariableValue), RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, @"\$[a-zA-Z]{2,16}\$", new MatchEvaluator(context.GetVariableValue), RegexOptions.IgnoreCase);
 
             //替换带链接的选择列表为不带链接的版本，防止与页面中已有的链接冲突
             html = Regex.Replace(html, @"(?<start><a [^>]*>)(?<inner>((?<link><a[^>]*>.*?</a>)|.)*?)</a>", m =>
@@ -1332,16 +1316,16 @@ namespace ims.web
         }
 
         #region 类
-        private sealed class PreExecute2
+        private sealed class QueryRef
         {
             public string refName;
         }
 
-        private sealed class PreExecute3
+        private sealed class QueryRows
         {
             public List<ObjItem> subObjs;
-            public PreExecute2 queryRef;
-            public PreExecute context;
+            public QueryRef queryRef;
+            public DetailContext context;
 
             public string GetFirstValue(Match m)
             {
@@ -1349,12 +1333,12 @@ namespace ims.web
             }
         }
 
-        private sealed class PreExecute4
+        private sealed class QueryRow
         {
             public int index;
-            public PreExecute3 rows;
-            public PreExecute2 queryRef;
-            public PreExecute context;
+            public QueryRows rows;
+            public QueryRef queryRef;
+            public DetailContext context;
 
             public string GetRowValue(Match m)
             {
@@ -1370,10 +1354,10 @@ namespace ims.web
             }
         }
 
-        private sealed class PreExecute5
+        private sealed class QueryValues
         {
-            public PreExecute2 queryRef;
-            public PreExecute context;
+            public QueryRef queryRef;
+            public DetailContext context;
             public List<ObjItem> subObjs;
 
             public string GetValues(Match m)
@@ -1403,7 +1387,7 @@ namespace ims.web
             }
         }
 
-        private sealed class PreExecute
+        private sealed class DetailContext
         {
             public StringBuilder muliRow;
             public ObjItem objItem;
