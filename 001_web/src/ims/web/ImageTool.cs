@@ -227,8 +227,8 @@ namespace ims.web
         {
             // Drawing onto a 24-bit RGB bitmap lets GDI+ convert the colours; the source is
             // disposed here, so callers must not use it afterwards.
-            System.Drawing.Bitmap CMYKBmp = new System.Drawing.Bitmap(bmp.Width, bmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            System.Drawing.Graphics graph = System.Drawing.Graphics.FromImage(CMYKBmp);
+            System.Drawing.Bitmap rgbBmp = new System.Drawing.Bitmap(bmp.Width, bmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            System.Drawing.Graphics graph = System.Drawing.Graphics.FromImage(rgbBmp);
             graph.CompositingQuality = CompositingQuality.HighQuality;
             graph.SmoothingMode = SmoothingMode.HighQuality;
             graph.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -236,7 +236,7 @@ namespace ims.web
             graph.DrawImage(bmp, rect);
             graph.Dispose();
             bmp.Dispose();
-            return CMYKBmp;
+            return rgbBmp;
         }
 
         #endregion
