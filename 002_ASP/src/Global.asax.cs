@@ -232,7 +232,7 @@ namespace ASP
                     }
                 }
 
-                ((SettingsBase)Profile).Save(); //先保存，才能删除
+                Profile.Save(); //先保存，才能删除
 
                 //delete anonymous user and free anonymous identifier
                 Membership.DeleteUser(pe.AnonymousID);
