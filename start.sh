@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the site and serves 002_ASP with fastcgi-mono-server4 behind nginx on 127.0.0.1:$PORT
+# Builds the site and serves ASP with fastcgi-mono-server4 behind nginx on 127.0.0.1:$PORT
 # (8080 by default); Ctrl-C stops them. SITE_DIR serves another copy of the site; SKIP_BUILD=1 skips the build.
 # While Mono unloads the application (after a change to web.config or bin/) it drops every request, the
 # one Global's Application_End makes to start the site again included. nginx then retries that request,
@@ -9,7 +9,7 @@ cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FCGI_PORT=$((PORT + 1000))
 [ -n "${SKIP_BUILD:-}" ] || dotnet build ims.web.csproj -nologo -v q
-SITE_DIR=$(cd "${SITE_DIR:-002_ASP}" && pwd)
+SITE_DIR=$(cd "${SITE_DIR:-ASP}" && pwd)
 RUN=$(mktemp -d)
 chmod 755 "$RUN" # nginx workers write request bodies below it
 cat > "$RUN/nginx.conf" <<EOF

@@ -23,7 +23,7 @@ namespace ims.Tests
         public SiteFixture()
         {
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            string site = Path.Combine(root, "002_ASP");
+            string site = Path.Combine(root, "ASP");
             Directory.CreateDirectory(Path.Combine(Dir, "bin"));
             foreach (string file in Directory.GetFiles(site).Concat(Directory.GetFiles(Path.Combine(site, "bin"))))
                 File.Copy(file, Path.Combine(Dir, file.Substring(site.Length + 1)));
